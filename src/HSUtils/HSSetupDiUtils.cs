@@ -49,7 +49,7 @@ namespace HSUtils
             IntPtr hDevInfo = INVALID_HANDLE_VALUE;
             SP_DEVINFO_DATA devInfoData = new SP_DEVINFO_DATA();
             // The CharSet.Auto calls take UTF-16 on Windows and UTF-8 elsewhere
-            Encoding charEncoding = Marshal.SystemDefaultCharSize == 1 ? Encoding.UTF8 : Encoding.Unicode;
+            Encoding charEncoding = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? Encoding.Unicode : Encoding.UTF8;
 
             try
             {
