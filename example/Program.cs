@@ -10,7 +10,7 @@ using System.Linq;
 // Arguments: [--with-card] [ATR in hex, to look for a card with that ATR]
 bool withSmartCard = args.Contains("--with-card");
 string atrHex = args.FirstOrDefault(a => !a.StartsWith("--"));
-List<string> active = null, detected = null, ignored = null;
+List<string> active = new List<string>(), detected = new List<string>(), ignored = new List<string>();
 
 WinSCard.SCardEstablishContext(SCardScope.SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out IntPtr hContext);
 SCardFunctionReturnCodes code = WinSCardUtils.GetListOfAttachedSmartCardReaders(hContext, withSmartCard, (readerName, hwProperties) =>
@@ -25,11 +25,11 @@ SCardFunctionReturnCodes code = WinSCardUtils.GetListOfAttachedSmartCardReaders(
 WinSCard.SCardReleaseContext(hContext);
 
 Console.WriteLine($"GetListOfAttachedSmartCardReaders: {code}");
-Console.WriteLine($"Active: {string.Join(", ", active ?? new List<string>())}");
-Console.WriteLine($"Detected: {string.Join(", ", detected ?? new List<string>())}");
-Console.WriteLine($"Ignored: {string.Join(", ", ignored ?? new List<string>())}");
+Console.WriteLine($"Active: {string.Join(", ", active)}");
+Console.WriteLine($"Detected: {string.Join(", ", detected)}");
+Console.WriteLine($"Ignored: {string.Join(", ", ignored)}");
 
-foreach (string readerName in active ?? new List<string>())
+foreach (string readerName in active)
 {
     byte[] cardATR = null;
     code = WinSCardUtils.GetSmartCardConfigContainerFromSmartCardReaderWithSupportedSmartCard(readerName, out SmartCardConfigContainer container, (ATR, attribs, out newContainer) =>
