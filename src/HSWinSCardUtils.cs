@@ -225,7 +225,7 @@ namespace HSWinSCardUtils
             uint dwTimeout = 100;
             SCARD_READERSTATE[] readerStates = null;
             uint lctMachineState = 0;
-            SCardPreferredProtocols eSCPFrPreferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
+            SCardPreferredProtocols ePreferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
             SCardPreferredProtocols eActiveProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
             IntPtr hSmartCard = IntPtr.Zero;
 
@@ -268,7 +268,7 @@ namespace HSWinSCardUtils
                 readerStates[0].dwEventState = 0;
                 readerStates[0].cbAtr = 0;
 
-                eSCPFrPreferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_T0 | SCardPreferredProtocols.SCARD_PROTOCOL_T1 | SCardPreferredProtocols.SCARD_PROTOCOL_RAW;
+                ePreferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_T0 | SCardPreferredProtocols.SCARD_PROTOCOL_T1 | SCardPreferredProtocols.SCARD_PROTOCOL_RAW;
                 eActiveProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
                 hSmartCard = IntPtr.Zero;
 
@@ -295,7 +295,7 @@ namespace HSWinSCardUtils
                     if ((hSmartCard == IntPtr.Zero) && ((readerStates[0].dwEventState & (uint)SCardReaderStates.SCARD_STATE_PRESENT) == (uint)SCardReaderStates.SCARD_STATE_PRESENT))
                     {
                         //Connect to smart card in reader
-                        scResult = WinSCard.SCardConnect(hContext, readerName, SCardShareMode.SCARD_SHARE_SHARED, eSCPFrPreferredProtocols, out hSmartCard, out eActiveProtocols);
+                        scResult = WinSCard.SCardConnect(hContext, readerName, SCardShareMode.SCARD_SHARE_SHARED, ePreferredProtocols, out hSmartCard, out eActiveProtocols);
                         if (scResult != SCardFunctionReturnCodes.Success)
                         {
                             throw new SCardException("SCardConnect failed", scResult);
@@ -426,7 +426,7 @@ namespace HSWinSCardUtils
             uint dwTimeout = 100;
             SCARD_READERSTATE[] readerStates = null;
             uint lctMachineState = 0;
-            SCardPreferredProtocols eSCPFrPreferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
+            SCardPreferredProtocols ePreferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
             SCardPreferredProtocols eActiveProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
             IntPtr hSmartCard = IntPtr.Zero;
 
@@ -457,7 +457,7 @@ namespace HSWinSCardUtils
                 readerStates[0].dwEventState = 0;
                 readerStates[0].cbAtr = 0;
 
-                eSCPFrPreferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_T0 | SCardPreferredProtocols.SCARD_PROTOCOL_T1 | SCardPreferredProtocols.SCARD_PROTOCOL_RAW;
+                ePreferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_T0 | SCardPreferredProtocols.SCARD_PROTOCOL_T1 | SCardPreferredProtocols.SCARD_PROTOCOL_RAW;
                 eActiveProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
                 hSmartCard = IntPtr.Zero;
 
@@ -479,7 +479,7 @@ namespace HSWinSCardUtils
                     if ((hSmartCard == IntPtr.Zero) && ((readerStates[0].dwEventState & (uint)SCardReaderStates.SCARD_STATE_PRESENT) == (uint)SCardReaderStates.SCARD_STATE_PRESENT))
                     {
                         //Connect to smart card in reader
-                        scResult = WinSCard.SCardConnect(hContext, readerName, SCardShareMode.SCARD_SHARE_SHARED, eSCPFrPreferredProtocols, out hSmartCard, out eActiveProtocols);
+                        scResult = WinSCard.SCardConnect(hContext, readerName, SCardShareMode.SCARD_SHARE_SHARED, ePreferredProtocols, out hSmartCard, out eActiveProtocols);
                         if (scResult != SCardFunctionReturnCodes.Success)
                         {
                             throw new SCardException("SCardConnect failed", scResult);
