@@ -224,7 +224,7 @@ namespace HSWinSCardUtils
             uint scReaderCount = 1;
             uint dwTimeout = 100;
             SCARD_READERSTATE[] readerStates = null;
-            uint lctMachineState = 0;
+            uint lastReaderState = 0;
             SCardPreferredProtocols ePreferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
             SCardPreferredProtocols eActiveProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
             IntPtr hSmartCard = IntPtr.Zero;
@@ -257,7 +257,7 @@ namespace HSWinSCardUtils
                 }
 
                 readerStates = new SCARD_READERSTATE[scReaderCount];
-                lctMachineState = 0;
+                lastReaderState = 0;
 
 
                 readerStates[0].szReader = readerName;
@@ -286,9 +286,9 @@ namespace HSWinSCardUtils
                     throw new SCardException("SCardGetStatusChange failed", scResult);
                 }
 
-                // lctMachineState stays 0 here, so the second test always holds and only the
+                // lastReaderState stays 0 here, so the second test always holds and only the
                 // CHANGED bit decides.
-                if (((readerStates[0].dwEventState & (uint)SCardReaderStates.SCARD_STATE_CHANGED) == (uint)SCardReaderStates.SCARD_STATE_CHANGED) && ((lctMachineState & (uint)SCardReaderStates.SCARD_STATE_PRESENT) != (uint)SCardReaderStates.SCARD_STATE_PRESENT))
+                if (((readerStates[0].dwEventState & (uint)SCardReaderStates.SCARD_STATE_CHANGED) == (uint)SCardReaderStates.SCARD_STATE_CHANGED) && ((lastReaderState & (uint)SCardReaderStates.SCARD_STATE_PRESENT) != (uint)SCardReaderStates.SCARD_STATE_PRESENT))
                 {
                     // hSmartCard is still zero at this point, so the PRESENT bit alone decides
                     // whether to connect.
@@ -425,7 +425,7 @@ namespace HSWinSCardUtils
             uint scReaderCount = 1;
             uint dwTimeout = 100;
             SCARD_READERSTATE[] readerStates = null;
-            uint lctMachineState = 0;
+            uint lastReaderState = 0;
             SCardPreferredProtocols ePreferredProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
             SCardPreferredProtocols eActiveProtocols = SCardPreferredProtocols.SCARD_PROTOCOL_UNDEFINED;
             IntPtr hSmartCard = IntPtr.Zero;
@@ -450,7 +450,7 @@ namespace HSWinSCardUtils
                 }
 
                 readerStates = new SCARD_READERSTATE[scReaderCount];
-                lctMachineState = 0;
+                lastReaderState = 0;
                 readerStates[0].szReader = readerName;
                 readerStates[0].dwCurrentState = 0; // Current state is unknown
                 readerStates[0].pvUserData = IntPtr.Zero;
@@ -473,7 +473,7 @@ namespace HSWinSCardUtils
                     throw new SCardException("SCardGetStatusChange failed", scResult);
                 }
 
-                if (((readerStates[0].dwEventState & (uint)SCardReaderStates.SCARD_STATE_CHANGED) == (uint)SCardReaderStates.SCARD_STATE_CHANGED) && ((lctMachineState & (uint)SCardReaderStates.SCARD_STATE_PRESENT) != (uint)SCardReaderStates.SCARD_STATE_PRESENT))
+                if (((readerStates[0].dwEventState & (uint)SCardReaderStates.SCARD_STATE_CHANGED) == (uint)SCardReaderStates.SCARD_STATE_CHANGED) && ((lastReaderState & (uint)SCardReaderStates.SCARD_STATE_PRESENT) != (uint)SCardReaderStates.SCARD_STATE_PRESENT))
                 {
 
                     if ((hSmartCard == IntPtr.Zero) && ((readerStates[0].dwEventState & (uint)SCardReaderStates.SCARD_STATE_PRESENT) == (uint)SCardReaderStates.SCARD_STATE_PRESENT))
