@@ -263,7 +263,7 @@ namespace HSWinSCardUtils
                 readerStates[0].szReader = readerName;
                 // A current state of 0 (SCARD_STATE_UNAWARE) makes SCardGetStatusChange report the
                 // present state at once instead of waiting for a change.
-                readerStates[0].dwCurrentState = 0; // Current state is unknown
+                readerStates[0].dwCurrentState = (uint)SCardReaderStates.SCARD_STATE_UNAWARE; // Current state is unknown
                 readerStates[0].pvUserData = IntPtr.Zero;
                 readerStates[0].dwEventState = 0;
                 readerStates[0].cbAtr = 0;
@@ -452,7 +452,7 @@ namespace HSWinSCardUtils
                 readerStates = new SCARD_READERSTATE[scReaderCount];
                 lastReaderState = 0;
                 readerStates[0].szReader = readerName;
-                readerStates[0].dwCurrentState = 0; // Current state is unknown
+                readerStates[0].dwCurrentState = (uint)SCardReaderStates.SCARD_STATE_UNAWARE; // Current state is unknown
                 readerStates[0].pvUserData = IntPtr.Zero;
                 readerStates[0].dwEventState = 0;
                 readerStates[0].cbAtr = 0;
