@@ -51,7 +51,7 @@ namespace HSWinSCardUtils
                     throw new SCardException("Smart Card context is invalid", SCardFunctionReturnCodes.SCARD_E_INVALID_PARAMETER);
                 }
 
-                // Passing uint.MaxValue (SCARD_AUTOLLOCATE in PC/SC) makes WinSCard allocate the
+                // Passing uint.MaxValue (SCARD_AUTOALLOCATE in PC/SC) makes WinSCard allocate the
                 // reader buffer itself. That buffer must go back through SCardFreeMemory in the
                 // finally block.
                 pcchReaders = uint.MaxValue;
@@ -375,7 +375,7 @@ namespace HSWinSCardUtils
                 }
                 else
                 {
-                    // A code already set is kept, so a NullReferenceException at line 279 still
+                    // A code already set is kept, so a NullReferenceException at SCConfigCont.tag still
                     // yields UNEXPECTED, because scResult was Success there.
                     if (scResult == SCardFunctionReturnCodes.Success) scResult = SCardFunctionReturnCodes.SCARD_E_UNEXPECTED;
                     excpStr = $"Exception Occurred - {ex.Message}.";
